@@ -152,9 +152,10 @@ namespace AlraVo
             set {
                 //Set both the connection strings
                 connectionString = value;
-                // Appends Async=true whether or not the value ends with ';', e.g. "Data Source=x"
-                // becomes "Data Source=x;Async=true;". A null value throws here.
-                connectionStringAsync = value + (value.EndsWith(";") ? "Async=true;" : ";Async=true;");
+                // Appends an Application Name that marks the asynchronous connections, whether or
+                // not the value ends with ';', e.g. "Data Source=x" becomes
+                // "Data Source=x;Application Name=DatabaseAccessorAsync;". A null value throws here.
+                connectionStringAsync = value + (value.EndsWith(";") ? "Application Name=DatabaseAccessorAsync;" : ";Application Name=DatabaseAccessorAsync;");
             }
         }
 
@@ -169,7 +170,7 @@ namespace AlraVo
             this.connectionString = connectionString;
             // The async string differs from the plain one, so the two draw from separate
             // connection pools.
-            this.connectionStringAsync = this.connectionString + (connectionString.EndsWith(";") ? "Async=true;" : ";Async=true;");
+            this.connectionStringAsync = this.connectionString + (connectionString.EndsWith(";") ? "Application Name=DatabaseAccessorAsync;" : ";Application Name=DatabaseAccessorAsync;");
             this.timeout = timeout;
             Initialize(LogException);
         }
@@ -183,7 +184,7 @@ namespace AlraVo
         {
             // The empty Initial Catalog leaves the server's default database in place.
             connectionString = "Data Source=" + server + ";Initial Catalog=;Integrated Security=True;Min Pool Size=5;";
-            connectionStringAsync = connectionString + (connectionString.EndsWith(";") ? "Async=true;" : ";Async=true;");
+            connectionStringAsync = connectionString + (connectionString.EndsWith(";") ? "Application Name=DatabaseAccessorAsync;" : ";Application Name=DatabaseAccessorAsync;");
             Initialize(LogException);
         }
 
@@ -198,7 +199,7 @@ namespace AlraVo
             connectionString = String.Format(
                 "Data Source={0};Initial Catalog={1};Integrated Security=True;Min Pool Size=5;",
                 server, database);
-            connectionStringAsync = connectionString + (connectionString.EndsWith(";") ? "Async=true;" : ";Async=true;");
+            connectionStringAsync = connectionString + (connectionString.EndsWith(";") ? "Application Name=DatabaseAccessorAsync;" : ";Application Name=DatabaseAccessorAsync;");
             Initialize(LogException);
         }
 
@@ -215,7 +216,7 @@ namespace AlraVo
             connectionString = String.Format(
                 "Data Source={0};Initial Catalog={1};Integrated Security=False;User ID={2};Password={3};Min Pool Size=5;",
                 server, database, user, pass);
-            connectionStringAsync = connectionString + (connectionString.EndsWith(";") ? "Async=true;" : ";Async=true;");
+            connectionStringAsync = connectionString + (connectionString.EndsWith(";") ? "Application Name=DatabaseAccessorAsync;" : ";Application Name=DatabaseAccessorAsync;");
             Initialize(LogException);
         }
 
@@ -231,7 +232,7 @@ namespace AlraVo
             connectionString = String.Format(
                 "Data Source={0};Initial Catalog=;Integrated Security=False;User ID={1};Password={2};Min Pool Size=5;",
                 server, user, pass);
-            connectionStringAsync = connectionString + (connectionString.EndsWith(";") ? "Async=true;" : ";Async=true;");
+            connectionStringAsync = connectionString + (connectionString.EndsWith(";") ? "Application Name=DatabaseAccessorAsync;" : ";Application Name=DatabaseAccessorAsync;");
             Initialize(LogException);
         }
 
