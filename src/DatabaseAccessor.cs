@@ -93,10 +93,10 @@ namespace AlraVo
         private System.Threading.Thread bulkExecThread;
 
         /// <summary>
-        /// Matches '@' followed by letters or digits only, so a marker like "@$1" yields just "@"
-        /// and never becomes a usable parameter.
+        /// Matches '@' followed by the letters, digits, '$' and '_' of a T-SQL parameter name, so
+        /// markers like "@$1" and "@first_name" become whole parameters.
         /// </summary>
-        private static Regex paramRegex = new Regex("@[a-zA-Z0-9]+", RegexOptions.Compiled);
+        private static Regex paramRegex = new Regex("@[a-zA-Z0-9_$]+", RegexOptions.Compiled);
         private Dictionary<string, CachedSqlCommand> commandCache;
         private Exception lastException;
         private object syncObj;

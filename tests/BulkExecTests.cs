@@ -41,6 +41,22 @@ namespace AlraVo.Tests
         }
 
         [Fact]
+        public void DocumentedAndUnderscoreMarkersBecomeParameters()
+        {
+            Assert.True(db.BeginBulkExec("INSERT INTO Items (Id, Name) VALUES (@$1, @$2)"));
+            db.EnqueForBulkExec(1, "a");
+            db.EnqueForBulkExec(2, "b");
+            db.EndBulkExec(false);
+            Assert.Equal(2, ItemCount());
+
+            object result;
+            Assert.True(db.CacheCommand("byName", "SELECT Id FROM Items WHERE Name = @item_name", SqlCommandType.Scalar));
+            Assert.True(db.ExecuteCachedCommand("byName", out result, "b"));
+            Assert.Equal(2, result);
+            db.EmptyCache();
+        }
+
+        [Fact]
         public void TransactionalBulkExecCommitsOnANormalEnd()
         {
             Assert.True(db.BeginBulkExecTrans(Insert, IsolationLevel.ReadCommitted, true));
