@@ -878,7 +878,7 @@ namespace AlraVo
                         else
                             //End the process if there are no events and we're just waiting to end
                             if (bulkExecState == BulkExecState.EndCalled)
-                            { bulkExecState = BulkExecState.EndNow; break; }
+                            { break; }
                             else
                             { queueReadyFlag.Reset(); continue; }
                     }
@@ -935,9 +935,12 @@ namespace AlraVo
             {
                 try
                 {
-                    // A transaction reaches this point after a normal end or after EndNow; in both
-                    // cases it is committed.
-                    transaction.Commit();
+                    // A normal end leaves the state at EndCalled and commits; a forced end (EndNow)
+                    // rolls back what the run executed.
+                    if (bulkExecState == BulkExecState.EndNow)
+                        transaction.Rollback();
+                    else
+                        transaction.Commit();
                 }
                 catch (Exception e)
                 {

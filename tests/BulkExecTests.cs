@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.Threading;
 using Xunit;
 
 namespace AlraVo.Tests
@@ -79,6 +80,19 @@ namespace AlraVo.Tests
 
             Assert.Equal(0, ItemCount());
             Assert.Single(errors);
+        }
+
+        [Fact]
+        public void AForcedEndRollsBackATransactionalRun()
+        {
+            Assert.True(db.BeginBulkExecTrans(Insert, IsolationLevel.ReadCommitted, false));
+            db.EnqueForBulkExec(1, "a");
+            db.EnqueForBulkExec(2, "b");
+            Assert.True(SpinWait.SpinUntil(delegate () { return db.ExecQueueSize == 0; }, 10000));
+            db.EndBulkExec(true);
+
+            Assert.Equal(0, ItemCount());
+            Assert.Empty(errors);
         }
     }
 }
