@@ -289,8 +289,9 @@ namespace AlraVo
                 SqlCommand command;
                 if (GetParameterizedCommand(commandTemplate, out command))
                 {
-                    // An existing entry under the same key is overwritten without its command or
-                    // connection being closed.
+                    // An existing entry under the same key is closed and disposed before it is
+                    // replaced.
+                    DeleteCachedCommand(identifier);
                     commandCache[identifier] = new CachedSqlCommand(command, type);
                     return true;
                 }
@@ -558,7 +559,7 @@ namespace AlraVo
         public void ExecuteNonQueryAsync(string sqlStatement)
         {
             if (sqlStatement.Length == 0) { return; }
-            // The connection and command are not disposed here; ownership passes to
+            // Once execution has begun, ownership of the connection and command passes to
             // NonQueryExecuted, which closes them when execution completes.
             SqlConnection conn = GetConnection(true);
             if (conn == null) { return; }
@@ -582,6 +583,8 @@ namespace AlraVo
             {
                 LogException(String.Format("Failed to begin execution of non query command: {0}. Error: {1}", sqlStatement, e.Message));
                 OnAsyncExecError(new DatabaseAccessorEventArgs(e, sqlStatement, null));
+                cmd.Connection.Close();
+                cmd.Dispose();
             }
         }
 
@@ -724,8 +727,11 @@ namespace AlraVo
             {
                 // Values left over from an earlier run are dropped so they cannot run against the
                 // new template.
-                execQueue.Clear();
-                queueReadyFlag.Reset();
+                lock (execQueue)
+                {
+                    execQueue.Clear();
+                    queueReadyFlag.Reset();
+                }
             }
 
             //explicitly set first so that new thread doesn't exit immediately
@@ -846,7 +852,7 @@ namespace AlraVo
             object[] values = null;
             SqlTransaction transaction = null;
             // A null isolation level means a non-transactional run; if BeginTransaction fails, the
-            // run goes on without a transaction.
+            // run ends with a BulkExecError instead of going on without a transaction.
             if (parameter.IsolationLevel != null)
             {
                 try
@@ -857,6 +863,11 @@ namespace AlraVo
                 catch (Exception e)
                 {
                     LogException("Failed to begin bulk exec transaction. Error: " + e.Message);
+                    OnBulkExecError(new DatabaseAccessorEventArgs(e, parameter.CommandTemplate, null));
+                    cmd.Connection.Close();
+                    cmd.Dispose();
+                    bulkExecState = BulkExecState.Stopped;
+                    return;
                 }
             }
 
@@ -926,10 +937,17 @@ namespace AlraVo
                         }
                     }
                 }
+                else
+                {
+                    LogException(String.Format("Couldn't set bulk exec parameters for statement: {0}. Values: {1}",
+                        parameter.CommandTemplate, ParametersArrayToString(values)));
+                    OnBulkExecError(new DatabaseAccessorEventArgs(
+                        new Exception("Failed to set bulk exec parameters"), parameter.CommandTemplate, values));
+                }
             }
 
             // On a forced end any values still queued are discarded without being run.
-            execQueue.Clear();
+            lock (execQueue) { execQueue.Clear(); }
 
             if (transaction != null && transaction.Connection != null)
             {
@@ -1031,10 +1049,12 @@ namespace AlraVo
         /// </summary>
         public void ClearConnectionPool()
         {
-            // Each call opens a connection just to find its pool, and those connections are not
-            // closed here; a null connection makes ClearPool throw.
-            SqlConnection.ClearPool(GetConnection(false));
-            SqlConnection.ClearPool(GetConnection(true));
+            // Each call opens a connection just to find its pool and closes it afterwards; a null
+            // connection makes ClearPool throw.
+            using (SqlConnection conn = GetConnection(false))
+            { SqlConnection.ClearPool(conn); }
+            using (SqlConnection connAsync = GetConnection(true))
+            { SqlConnection.ClearPool(connAsync); }
         }
 
         /// <summary>
