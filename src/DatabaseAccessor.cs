@@ -672,8 +672,7 @@ namespace AlraVo
                         // The unboxing cast needs the exact stored type, so an int column read as
                         // long throws, and a DBNull result also throws. Both cases are logged and
                         // return null.
-                        T result = (T)cmd.ExecuteScalar();
-                        return result;
+                        return (T)cmd.ExecuteScalar();
                     }
                     catch (Exception e)
                     {
