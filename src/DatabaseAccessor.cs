@@ -767,7 +767,7 @@ namespace AlraVo
         /// <param name="forceEnd">If transactional, specifies whether to abort the transaction or attempt to complete it</param>
         public void EndBulkExec(bool forceEnd)
         {
-            EndBulkExec(forceEnd, -1);
+            EndBulkExec(forceEnd, System.Threading.Timeout.Infinite);
         }
 
         /// <summary>
