@@ -832,10 +832,10 @@ namespace AlraVo
         /// <summary>
         /// Executive method for bulk execution thread
         /// </summary>
-        private void BulkExec(object paramterObj)
+        private void BulkExec(object parameterObj)
         {
             SqlCommand cmd;
-            BulkExecParameter parameter = paramterObj as BulkExecParameter;
+            BulkExecParameter parameter = parameterObj as BulkExecParameter;
 
             // The command gets its own connection here, so any transaction is confined to this
             // worker.
